@@ -311,7 +311,7 @@ public static class CopiaPostgres
 
             // The hash is taken from the .tmp file before the rename, so it describes the very
             // file that ends up under the final name.
-            await using (var fs = File.OpenRead(temporal))
+            using (var fs = File.OpenRead(temporal))
             {
                 r.Sha256 = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(fs, ct).ConfigureAwait(false));
             }

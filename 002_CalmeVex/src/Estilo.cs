@@ -102,9 +102,14 @@ internal static class Estilo
 	/// ella, otra raya naranja bajo el área de trabajo y un pie oscuro con el nombre y la versión.
 	/// <paramref name="ancho"/> y <paramref name="alto"/> son el tamaño del área de trabajo.
 	/// Devuelve el panel donde se deben colocar los controles de cada ventana.
+	/// <paramref name="mostrarTitulo"/> pone el título del apartado en la cabecera, <paramref name="centro"/>
+	/// centra la ventana, <paramref name="mostrarMarca"/> pone el logo y <paramref name="ayuda"/> abre la
+	/// ayuda con F1. La primera ventana que se crea es la principal aunque no lo diga.
 	/// </summary>
-	public static Panel Aplicar(Form f, string titulo, int ancho, int alto, bool principal = false)
+	public static Panel Aplicar(Form f, string titulo, int ancho, int alto, bool principal = false,
+		bool mostrarTitulo = true, bool centro = true, bool mostrarMarca = true, bool ayuda = true)
 	{
+		principal |= Application.OpenForms.Count == 0;
 		f.Text = principal ? "CalmeVex" : "CalmeVex - " + titulo;
 		// With AutoScaleMode None, Windows Forms does not rescale from the font; scaling is done
 		// only by Terminar from DeviceDpi.
@@ -121,7 +126,8 @@ internal static class Estilo
 		// others centre on their parent.
 		f.MinimizeBox = principal;
 		f.ShowInTaskbar = principal;
-		f.StartPosition = principal ? FormStartPosition.CenterScreen : FormStartPosition.CenterParent;
+		f.StartPosition = !centro ? FormStartPosition.WindowsDefaultLocation
+			: principal ? FormStartPosition.CenterScreen : FormStartPosition.CenterParent;
 
 		Icon? icono = Icono();
 		if (icono != null) f.Icon = icono;
@@ -133,13 +139,13 @@ internal static class Estilo
 		f.KeyDown += (_, e) =>
 		{
 			if (e.KeyCode == Keys.Escape) { e.Handled = true; f.Close(); }
-			else if (e.KeyCode == Keys.F1) { e.Handled = true; Ayuda.Abrir(f); }
+			else if (e.KeyCode == Keys.F1 && ayuda) { e.Handled = true; Ayuda.Abrir(f); }
 		};
 
 		// Cabecera blanca: logo a la izquierda y, a la derecha, la marca y el título del apartado, que
 		// es lo que le indica a la persona dónde está.
 		var cabecera = new Panel { Location = new System.Drawing.Point(0, 0), Size = new System.Drawing.Size(ancho, CabeceraAlto), BackColor = Color.White };
-		System.Drawing.Image? logo = Logo();
+		System.Drawing.Image? logo = mostrarMarca ? Logo() : null;
 		if (logo != null)
 			cabecera.Controls.Add(new PictureBox
 			{
@@ -153,7 +159,8 @@ internal static class Estilo
 			ancho - 210, 28, 13, System.Drawing.FontStyle.Bold, TextoNormal));
 		// Upper-casing with the invariant culture keeps the result independent of the user's
 		// language settings.
-		cabecera.Controls.Add(Etiqueta(titulo.ToUpperInvariant(),
+		if (mostrarTitulo)
+			cabecera.Controls.Add(Etiqueta(titulo.ToUpperInvariant(),
 			197, 36, ancho - 210, 18, 8.5f,
 			System.Drawing.FontStyle.Bold, Naranja));
 		f.Controls.Add(cabecera);
