@@ -2,11 +2,12 @@
  * The few .NET 8 members the code calls that net48 and the Polyfill package lack, so the files
  * build for net48 as written: Regex matches as IEnumerable, «await using» on an NpgsqlCommand,
  * StringSplitOptions.TrimEntries, comparing a window handle with 0, and the newer Windows Forms
- * members (SetHighDpiMode, UseDescriptionForTitle, PlaceholderText) for the window program.
+ * members (SetHighDpiMode, UseDescriptionForTitle, PlaceholderText, DeviceDpi) for the window program.
  */
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
+using System.Drawing;
 using System.Windows.Forms;
 
 namespace CalmeVex.Nucleo;
@@ -54,6 +55,20 @@ public static class CompatVentanas
         // El ajuste de ppp va en el manifiesto en net48; aquí no hay nada más que hacer.
         public static bool SetHighDpiMode(HighDpiMode modo) => true;
     }
+
+    /// <summary>Control.DeviceDpi where the framework has it (not in Mono); else the screen's dpi.</summary>
+    public static int PppDelDispositivo(this Control c)
+    {
+        try { return DeviceDpi(c); }
+        catch (MissingMethodException)
+        {
+            using var g = Graphics.FromHwnd(IntPtr.Zero);
+            return (int)Math.Round(g.DpiX);
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static int DeviceDpi(Control c) => c.DeviceDpi;
 
     extension(FolderBrowserDialog d)
     {

@@ -204,7 +204,7 @@ internal static class Estilo
 	/// El diseño está medido a 96 ppp; con el Windows a otra escala la ventana y sus controles se
 	/// hacen en esa escala, para que entren los mismos campos.
 	/// </summary>
-	public static float Escala(Control c) => c.DeviceDpi / 96f;
+	public static float Escala(Control c) => c.PppDelDispositivo() / 96f;
 
 	/// <summary>Un número del diseño (píxeles a escala del 100 %) llevado a la escala del proceso.</summary>
 	public static int Px(Control c, int valor) => (int)Math.Round(valor * Escala(c));
