@@ -1,0 +1,56 @@
+namespace CalmeVex.Tests;
+
+// Las pruebas usan la carpeta de datos real del programa (Rutas.Base) y el PostgreSQL local: lo
+// que había en la carpeta se guarda al empezar y se deja como estaba al terminar. La contraseña
+// de "postgres" es la de CALMEVEX_PG_CLAVE (por omisión "postgres", como la deja .ci/run).
+public sealed class Entorno : IDisposable
+{
+    private static readonly string[] Ficheros = { Rutas.Configuracion, Rutas.Secretos, Rutas.Historial };
+    private readonly Dictionary<string, byte[]?> _antes = new();
+
+    public string Carpeta { get; } = Path.Combine(Path.GetTempPath(), "calmevex_pruebas_" + Guid.NewGuid().ToString("N"));
+    public Configuracion Config { get; } = new() { CopiarDocumentos = false };
+    public List<string> Bases { get; } = new();
+
+    public Entorno()
+    {
+        foreach (string f in Ficheros) _antes[f] = File.Exists(f) ? File.ReadAllBytes(f) : null;
+        Secretos.Guardar(Secretos.ClavePostgres, Environment.GetEnvironmentVariable("CALMEVEX_PG_CLAVE") ?? "postgres");
+        Config.Guardar();
+        Directory.CreateDirectory(Carpeta);
+    }
+
+    /// <summary>Crea una base con una tabla "t" de n filas.</summary>
+    public async Task<string> NuevaBaseAsync(int filas = 3)
+    {
+        string nombre = "cvx_prueba_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        string clave = CredencialesPostgres.Contrasena(Config.Postgres);
+        await ServidorPostgres.EjecutarAsync(Config.Postgres, clave, "postgres", "CREATE DATABASE " + nombre, default);
+        Bases.Add(nombre);
+        await ServidorPostgres.EjecutarAsync(Config.Postgres, clave, nombre,
+            $"CREATE TABLE t (n int); INSERT INTO t SELECT generate_series(1, {filas})", default);
+        return nombre;
+    }
+
+    public async Task<int> FilasAsync(string baseDatos)
+        => int.Parse((await ServidorPostgres.PrimeraFilaAsync(Config.Postgres, CredencialesPostgres.Contrasena(Config.Postgres),
+            baseDatos, "SELECT count(*) FROM t", default))![0]);
+
+    public void Dispose()
+    {
+        string clave = CredencialesPostgres.Contrasena(Config.Postgres);
+        var todas = ServidorPostgres.ConsultarAsync(Config.Postgres, clave, default).GetAwaiter().GetResult().Bases
+            .Select(b => b.Nombre).Where(n => Bases.Any(n.StartsWith)).ToList();
+        foreach (string b in todas)
+            ServidorPostgres.EjecutarAsync(Config.Postgres, clave, "postgres", "DROP DATABASE IF EXISTS " + b, default).GetAwaiter().GetResult();
+        foreach (var f in _antes)
+        {
+            if (f.Value != null) File.WriteAllBytes(f.Key, f.Value);
+            else if (File.Exists(f.Key)) File.Delete(f.Key);
+        }
+        try { Directory.Delete(Carpeta, true); } catch { }
+    }
+}
+
+[CollectionDefinition("Datos")]
+public sealed class ColeccionDatos : ICollectionFixture<Entorno> { }
