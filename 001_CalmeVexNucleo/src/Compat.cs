@@ -40,7 +40,7 @@ public static class CompatVentanas
 
     extension(StringSplitOptions)
     {
-        // Valor de .NET 5+; el Split de Polyfill lo entiende.
+        // Valor de .NET 5+; CompatTexto.Split, en la ventana, lo entiende.
         public static StringSplitOptions TrimEntries => (StringSplitOptions)2;
     }
 
