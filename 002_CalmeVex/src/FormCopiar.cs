@@ -447,9 +447,10 @@ internal sealed class FormCopiar : Form
 
     private static string DestinoPropuesto()
     {
-        // Uses the root of the Windows folder, such as "D:\"; if no root can be found, "C:\" is
-        // used instead.
-        var raiz = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
+        // Uses the root of the Windows folder, such as "D:\"; if no root can be found (or there is
+        // no Windows folder, as under Mono), "C:\" is used instead.
+        var windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+        var raiz = windows.Length == 0 ? null : Path.GetPathRoot(windows);
         return Path.Combine(string.IsNullOrEmpty(raiz) ? "C:\\" : raiz, "Alrorel", "Copias");
     }
 
