@@ -3,6 +3,7 @@
  * build for net48 as written: Regex matches as IEnumerable, «await using» on an NpgsqlCommand,
  * StringSplitOptions.TrimEntries, comparing a window handle with 0, and the newer Windows Forms
  * members (SetHighDpiMode, UseDescriptionForTitle, PlaceholderText, DeviceDpi) for the window program.
+ * Also a named Semaphore that is machine-wide under Mono too, where named ones stay in each process.
  */
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -27,6 +28,44 @@ internal sealed class NpgsqlCommand : Npgsql.NpgsqlCommand, IAsyncDisposable
     {
         Dispose();
         return default;
+    }
+}
+
+/// <summary>
+/// The named Semaphore of TrabajoAutomatico. On Windows it is the system's one; Mono keeps named
+/// semaphores inside each process, so there one process at a time holds a lock (flock) on a file
+/// named after it in the temporary folder. Only the count of one and the no-wait WaitOne(0) it uses.
+/// </summary>
+internal sealed class Semaphore : IDisposable
+{
+    [DllImport("libc", SetLastError = true)]
+    private static extern int flock(int fd, int operacion);
+
+    private readonly System.Threading.Semaphore? _windows;
+    private readonly FileStream? _cerrojo;
+
+    public Semaphore(int inicial, int maximo, string nombre)
+    {
+        if (Environment.OSVersion.Platform != PlatformID.Unix) _windows = new System.Threading.Semaphore(inicial, maximo, nombre);
+        else _cerrojo = new FileStream(Path.Combine(Path.GetTempPath(), nombre.Replace('\\', '_') + ".lock"),
+            FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+    }
+
+    // Mono's file handle is the descriptor; 6 = LOCK_EX | LOCK_NB, 8 = LOCK_UN.
+    private int Descriptor => (int)_cerrojo!.SafeFileHandle.DangerousGetHandle();
+
+    public bool WaitOne(int milisegundos) => _windows?.WaitOne(milisegundos) ?? flock(Descriptor, 6) == 0;
+
+    public void Release()
+    {
+        if (_windows != null) _windows.Release();
+        else flock(Descriptor, 8);
+    }
+
+    public void Dispose()
+    {
+        _windows?.Dispose();
+        _cerrojo?.Dispose();
     }
 }
 
