@@ -1,5 +1,3 @@
-using System.Diagnostics;
-
 namespace CalmeVex.Tests;
 
 // Los avisos por correo, contra un buzón SMTP en este equipo.
@@ -11,18 +9,6 @@ public class CorreoTests(Entorno entorno)
         Activo = true, Servidor = "localhost", Puerto = buzon.Puerto, Ssl = false,
         Remitente = "copias@empresa.test", Destinatarios = "jefe@empresa.test; soporte@empresa.test",
     };
-
-    // La copia automática tal como la lanza la tarea programada: el programa con --trabajo.
-    private static int Trabajo()
-    {
-        string raiz = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(raiz, "CalmeVex.slnx"))) raiz = Path.GetDirectoryName(raiz)!;
-        string exe = Path.Combine(raiz, "002_CalmeVex", "bin", "Debug", "net48", "CalmeVex.exe");
-        bool mono = Type.GetType("Mono.Runtime") != null;
-        using var p = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? $"\"{exe}\" " : "") + "--trabajo") { UseShellExecute = false })!;
-        p.WaitForExit();
-        return p.ExitCode;
-    }
 
     [Fact]
     public async Task El_correo_de_prueba_llega_con_su_asunto_y_su_cuerpo()
@@ -66,14 +52,14 @@ public class CorreoTests(Entorno entorno)
         {
             config.Postgres.Puerto = 1;
             config.Guardar();
-            Assert.Equal(2, Trabajo());
+            Assert.Equal(2, Entorno.Trabajo());
             var fallo = buzon.Esperar();
             Assert.StartsWith("CalmeVex: ha fallado la copia automática", fallo.Asunto);
             Assert.Contains("- No se pudo conectar con PostgreSQL en localhost:1.", fallo.Cuerpo);
 
             config.Postgres.Puerto = entorno.Config.Postgres.Puerto;
             config.Guardar();
-            Assert.Equal(0, Trabajo());
+            Assert.Equal(0, Entorno.Trabajo());
             Assert.StartsWith("CalmeVex: la copia automática vuelve a funcionar", buzon.Esperar().Asunto);
         }
         finally { entorno.Config.Guardar(); }

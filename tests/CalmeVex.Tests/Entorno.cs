@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace CalmeVex.Tests;
 
 // Las pruebas usan la carpeta de datos real del programa (Rutas.Base) y el PostgreSQL local: lo
@@ -11,6 +13,21 @@ public sealed class Entorno : IDisposable
     public string Carpeta { get; } = Path.Combine(Path.GetTempPath(), "calmevex_pruebas_" + Guid.NewGuid().ToString("N"));
     public Configuracion Config { get; } = new() { CopiarDocumentos = false };
     public List<string> Bases { get; } = new();
+
+    /// <summary>La carpeta del proyecto, la que tiene CalmeVex.slnx.</summary>
+    public static string Raiz { get; } = BuscarRaiz(AppContext.BaseDirectory);
+    public static string Exe { get; } = Path.Combine(Raiz, "002_CalmeVex", "bin", "Debug", "net48", "CalmeVex.exe");
+
+    private static string BuscarRaiz(string d) => File.Exists(Path.Combine(d, "CalmeVex.slnx")) ? d : BuscarRaiz(Path.GetDirectoryName(d)!);
+
+    // La copia automática tal como la lanza la tarea programada: el programa con --trabajo.
+    public static int Trabajo()
+    {
+        bool mono = Type.GetType("Mono.Runtime") != null;
+        using var p = Process.Start(new ProcessStartInfo(mono ? "mono" : Exe, (mono ? $"\"{Exe}\" " : "") + "--trabajo") { UseShellExecute = false })!;
+        p.WaitForExit();
+        return p.ExitCode;
+    }
 
     public Entorno()
     {
