@@ -42,6 +42,8 @@ internal static class Ayuda
 
 			string url = new Uri(ruta).AbsoluteUri + "#" + Apartado(desde);
 			try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+			// Mono no abre documentos por su cuenta: fuera de Windows los abre xdg-open con el navegador.
+			catch when (Environment.OSVersion.Platform == PlatformID.Unix) { Process.Start("xdg-open", "\"" + url + "\""); }
 			catch { Process.Start(new ProcessStartInfo(ruta) { UseShellExecute = true }); }
 		}
 		catch (Exception ex)
