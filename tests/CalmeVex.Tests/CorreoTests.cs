@@ -48,6 +48,7 @@ public class CorreoTests(Entorno entorno)
         var config = new Configuracion { CopiarDocumentos = false, Avisos = Avisos(buzon) };
         config.Automatica.Activa = true;
         config.Automatica.Destino = Path.Combine(entorno.Carpeta, "automaticas");
+        config.SqlServer.FijadoAMano = true;
         try
         {
             config.Postgres.Puerto = 1;
