@@ -28,7 +28,7 @@ public static class ServidorSql
     /// Server-side expression, pasted into SQL text, that resolves this SID literal to a login
     /// name; DarPermisoAlSistemaAsync repeats the same SID inline.
     /// </summary>
-    private const string CuentaSistema = "SUSER_SNAME(0x010100000000000512)";
+    private const string CuentaSistema = "SUSER_SNAME(0x010100000000000512000000)";
 
     /// <summary>
     /// Brackets a name and doubles any ']', so "a]b" becomes "[a]]b]". Literal doubles single
@@ -242,10 +242,10 @@ public static class ServidorSql
             // LOGIN takes a literal name. Only then does it add the login to sysadmin, which needs
             // the login to exist; running it again just repeats the role grant.
             await EjecutarAsync(config, servidor,
-                "DECLARE @n sysname = SUSER_SNAME(0x010100000000000512); "
+                "DECLARE @n sysname = SUSER_SNAME(0x010100000000000512000000); "
                 + "DECLARE @s nvarchar(600); "
                 + "IF @n IS NULL RAISERROR('No se encuentra la cuenta del sistema de Windows.', 16, 1); "
-                + "IF NOT EXISTS (SELECT 1 FROM sys.server_principals WHERE sid = 0x010100000000000512) "
+                + "IF NOT EXISTS (SELECT 1 FROM sys.server_principals WHERE sid = 0x010100000000000512000000) "
                 + "BEGIN SET @s = N'CREATE LOGIN ' + QUOTENAME(@n) + N' FROM WINDOWS'; EXEC (@s); END; "
                 + "EXEC sp_addsrvrolemember @loginame = @n, @rolename = N'sysadmin';", ct).ConfigureAwait(false);
             // Logged only after the whole batch has succeeded.

@@ -77,7 +77,7 @@ internal sealed class Sesion
     {
         _parametros = parametros;
         Match m;
-        if (sql.Contains("sp_addsrvrolemember")) return DarSysadmin();
+        if (sql.Contains("sp_addsrvrolemember")) return DarSysadmin(sql);
         if (sql.Contains("xp_instance_regread") && sql.Contains("BackupDirectory"))
             return Uno("carpeta", Path.Combine(_carpeta, "Backup"));
         if (sql.Contains("HAS_PERMS_BY_NAME"))
@@ -88,8 +88,9 @@ internal sealed class Sesion
             foreach (var b in Bases()) t.Filas.Add(new object?[] { b, Ficheros(b).Sum(f => Tamano(f[2])) });
             return t;
         }
-        if (sql.Contains("IS_SRVROLEMEMBER('sysadmin', SUSER_SNAME(0x010100000000000512))"))
-            return Uno("", Logins().Any(l => l[0] == "W" && l[1] == CuentaSistema && l[3] == "sysadmin") ? 1 : 0);
+        if ((m = Regex.Match(sql, @"IS_SRVROLEMEMBER\('sysadmin', SUSER_SNAME\(0x([0-9A-Fa-f]*)\)\)")).Success)
+            return Uno("", NombreDelSid(m.Groups[1].Value) is not { } cuenta ? null
+                : Logins().Any(l => l[0] == "W" && l[1] == cuenta && l[3] == "sysadmin") ? 1 : 0);
         if (sql.Contains("IS_SRVROLEMEMBER('sysadmin')")) return Uno("", Admin ? 1 : 0);
         if (sql.Contains("master.sys.master_files WHERE database_id = 1 AND file_id = 1"))
             return Uno("physical_name", Path.Combine(Datos, "master.mdf"));
@@ -122,7 +123,20 @@ internal sealed class Sesion
         ? Convert.ToString(_parametros.TryGetValue(texto, out var v) ? v : null, CultureInfo.InvariantCulture) ?? ""
         : texto[2..^1].Replace("''", "'");
 
-    private static Tabla Uno(string columna, object valor)
+    // SUSER_SNAME of a binary SID: revision 1, the count of subauthorities, a 6-byte authority and
+    // one 4-byte little-endian subauthority each. Only the Windows system account (S-1-5-18) is
+    // known here; any other SID, or bytes that are not a whole SID, give NULL.
+    private static string? NombreDelSid(string hex)
+    {
+        if (hex.Length < 16 || hex.Length != 16 + 8 * Convert.ToInt32(hex.Substring(2, 2), 16)) return null;
+        var partes = new List<string> { "S-1", Convert.ToInt64(hex.Substring(4, 12), 16).ToString(CultureInfo.InvariantCulture) };
+        for (int i = 16; i < hex.Length; i += 8)
+            partes.Add(BitConverter.ToUInt32(Enumerable.Range(0, 4).Select(j => Convert.ToByte(hex.Substring(i + 2 * j, 2), 16)).ToArray(), 0)
+                .ToString(CultureInfo.InvariantCulture));
+        return string.Join("-", partes) == "S-1-5-18" ? CuentaSistema : null;
+    }
+
+    private static Tabla Uno(string columna, object? valor)
     {
         var t = new Tabla(columna);
         t.Filas.Add(new[] { valor });
@@ -161,8 +175,12 @@ internal sealed class Sesion
         if (!Admin) throw new SqlException(numero, mensaje);
     }
 
-    private Tabla DarSysadmin()
+    // The batch of DarPermisoAlSistemaAsync: its RAISERROR when the SID resolves to no account.
+    private Tabla DarSysadmin(string sql)
     {
+        var sid = Regex.Match(sql, @"SUSER_SNAME\(0x([0-9A-Fa-f]*)\)");
+        if (sid.Success && NombreDelSid(sid.Groups[1].Value) is null)
+            throw new SqlException(50000, Regex.Match(sql, @"RAISERROR\('((?:[^']|'')*)'").Groups[1].Value.Replace("''", "'"));
         SoloAdministrador(15247, "User does not have permission to perform this action.");
         var lineas = Logins().Where(l => !(l[0] == "W" && l[1] == CuentaSistema)).Select(l => string.Join(";", l.Take(4))).ToList();
         lineas.Add($"W;{CuentaSistema};;sysadmin");
