@@ -158,6 +158,8 @@ public static class Catalogo
 
         var postgres = bases.Where(b => !b.EsSql).Select(b => b.Nombre).ToList();
         var sqlServer = bases.Where(b => b.EsSql).ToList();
+        // El motor cuyo fallo general queda en ErrorGeneral.
+        string motorFallo = "PostgreSQL";
 
         if (postgres.Count > 0)
         {
@@ -203,6 +205,7 @@ public static class Catalogo
             catch (Exception e)
             {
                 string msg = e is ErrorClaro ? e.Message : "Error inesperado: " + e.Message;
+                if (total.ErrorGeneral == null) motorFallo = "SQL Server";
                 total.ErrorGeneral ??= msg;
                 Registro.Escribir("FALLO GENERAL SQL Server: " + e);
                 Historial.Anotar(new EntradaHistorial
@@ -252,7 +255,7 @@ public static class Catalogo
         if (total.ErrorGeneral != null && total.Bases.Count > 0)
         {
             total.Avisos.Add(total.ErrorGeneral);
-            total.Bases.Add(new ResultadoBase { Motor = "PostgreSQL", Base = "(PostgreSQL)", Correcta = false, Detalle = total.ErrorGeneral });
+            total.Bases.Add(new ResultadoBase { Motor = motorFallo, Base = $"({motorFallo})", Correcta = false, Detalle = total.ErrorGeneral });
             total.ErrorGeneral = null;
         }
 
