@@ -230,6 +230,7 @@ internal sealed class FormCopiar : Form
         _conexion.Visible = false;
         _progreso.Text = "Cargando las bases del servidor…";
         Mostrar(Estilo.TextoNormal, "");
+        FalloConexion = false;
         try
         {
             // One 45-second limit covers both awaited calls together, not each of them separately.

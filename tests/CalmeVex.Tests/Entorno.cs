@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Reflection;
+using System.Windows.Forms;
 
 namespace CalmeVex.Tests;
 
@@ -28,6 +30,47 @@ public sealed class Entorno : IDisposable
         p.WaitForExit();
         return p.ExitCode;
     }
+
+    // Las ventanas de las pruebas, todas en un mismo hilo STA: el WindowsFormsSynchronizationContext
+    // de Mono devuelve lo que sigue a cada await al primer hilo que lo usó.
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Ventanas = new();
+    private static readonly Lazy<Thread> HiloVentanas = new(() =>
+    {
+        var hilo = new Thread(() => { foreach (var escena in Ventanas.GetConsumingEnumerable()) escena(); }) { IsBackground = true };
+        hilo.SetApartmentState(ApartmentState.STA);
+        hilo.Start();
+        return hilo;
+    });
+
+    // Una ventana del programa, como la crea él, con su bucle de mensajes, que recoge lo que la
+    // ventana espera. Hace falta una pantalla (DISPLAY; README: bajo xvfb-run).
+    public static void EnVentana(string clase, Func<Form, Task> escena)
+    {
+        Exception? error = null;
+        using var hecha = new ManualResetEventSlim();
+        _ = HiloVentanas.Value;
+        Ventanas.Add(() =>
+        {
+            try
+            {
+                using var f = (Form)Activator.CreateInstance(Assembly.LoadFrom(Exe).GetType("CalmeVex." + clase, true)!, true)!;
+                var t = escena(f);
+                while (!t.IsCompleted) { Application.DoEvents(); Thread.Sleep(10); }
+                error = t.Exception?.InnerException;
+            }
+            catch (Exception e) { error = e; }
+            hecha.Set();
+        });
+        hecha.Wait();
+        if (error != null) throw error;
+    }
+
+    /// <summary>Un campo o una propiedad privados de la ventana.</summary>
+    public static T De<T>(object o, string nombre) => (T)(o.GetType().GetField(nombre, BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(o)
+        ?? o.GetType().GetProperty(nombre)!.GetValue(o)!);
+
+    /// <summary>Lo que hace la ventana al pulsar o al abrirse: un método privado asíncrono.</summary>
+    public static Task Llamar(object o, string metodo) => (Task)o.GetType().GetMethod(metodo, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(o, null)!;
 
     public Entorno()
     {

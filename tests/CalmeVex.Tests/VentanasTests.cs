@@ -1,13 +1,14 @@
 using System.Diagnostics;
 using System.Reflection;
 using System.Text;
+using System.Windows.Forms;
 
 namespace CalmeVex.Tests;
 
-// Lo que sostiene a las ventanas, sin abrirlas: las contraseñas de «Conexión» y «Cifrado y avisos»,
-// el manual de «Ayuda» y un solo asistente abierto a la vez.
+// Lo que sostiene a las ventanas: las contraseñas de «Conexión» y «Cifrado y avisos», el manual de
+// «Ayuda» y un solo asistente abierto a la vez; y, abierta, «Copiar ahora».
 [Collection("Datos")]
-public class VentanasTests
+public class VentanasTests(Entorno entorno)
 {
     [Fact]
     public void Las_contrasenas_se_guardan_cifradas_y_cada_una_conserva_las_demas()
@@ -55,5 +56,27 @@ public class VentanasTests
         }
 
         Assert.NotEqual(0, Arrancar());
+    }
+
+    [Fact]
+    public void Copiar_ahora_con_la_conexion_arreglada_ya_no_da_fallo_de_conexion()
+    {
+        var config = new Configuracion { CopiarDocumentos = false, SqlServer = { FijadoAMano = true }, Postgres = { Puerto = 1 } };
+        config.Guardar();
+        try
+        {
+            Entorno.EnVentana("FormCopiar", async f =>
+            {
+                await Entorno.Llamar(f, "CargarBasesAsync");
+                Assert.True(Entorno.De<bool>(f, "FalloConexion"));
+
+                // «Conexión» guarda el puerto bueno; la ventana relee la configuración y vuelve a cargar.
+                entorno.Config.Guardar();
+                f.GetType().GetField("_config", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(f, Configuracion.Cargar());
+                await Entorno.Llamar(f, "CargarBasesAsync");
+                Assert.False(Entorno.De<bool>(f, "FalloConexion"));
+            });
+        }
+        finally { entorno.Config.Guardar(); }
     }
 }
