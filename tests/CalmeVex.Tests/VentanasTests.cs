@@ -6,7 +6,7 @@ using System.Windows.Forms;
 namespace CalmeVex.Tests;
 
 // Lo que sostiene a las ventanas: las contraseñas de «Conexión» y «Cifrado y avisos», el manual de
-// «Ayuda» y un solo asistente abierto a la vez; y, abierta, «Copiar ahora».
+// «Ayuda» y un solo asistente abierto a la vez; y, abiertas, «Copiar ahora» y «Restaurar».
 [Collection("Datos")]
 public class VentanasTests(Entorno entorno)
 {
@@ -75,6 +75,39 @@ public class VentanasTests(Entorno entorno)
                 f.GetType().GetField("_config", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(f, Configuracion.Cargar());
                 await Entorno.Llamar(f, "CargarBasesAsync");
                 Assert.False(Entorno.De<bool>(f, "FalloConexion"));
+            });
+        }
+        finally { entorno.Config.Guardar(); }
+    }
+
+    [Fact]
+    public async Task Restaurar_tras_una_restauracion_otra_copia_encima_pide_su_confirmacion()
+    {
+        string a = await entorno.NuevaBaseAsync(), b = await entorno.NuevaBaseAsync();
+        string destino = Path.Combine(entorno.Carpeta, "ventana_restaurar");
+        await Catalogo.CopiarAsync(entorno.Config, new[] { new ElementoCopia("PostgreSQL", "localhost", a, 0), new ElementoCopia("PostgreSQL", "localhost", b, 0) },
+            destino, "Manual", null, default);
+        new Configuracion { CopiarDocumentos = false, DestinoPorDefecto = destino, SqlServer = { FijadoAMano = true } }.Guardar();
+        try
+        {
+            Entorno.EnVentana("FormRestaurar", async f =>
+            {
+                // Al abrirse busca las copias de la carpeta y lee las bases del servidor.
+                f.Show();
+                for (int i = 0; i < 600 && Entorno.De<List<string>>(f, "_basesPostgres").Count == 0; i++) await Task.Delay(50);
+                var lista = Entorno.De<ListView>(f, "_lista");
+                ListViewItem Fila(string nombre) => lista.Items.Cast<ListViewItem>().First(i => i.Text == nombre);
+
+                Fila(a).Selected = true;
+                Entorno.De<RadioButton>(f, "_nueva").Checked = true;
+                await Entorno.Llamar(f, "RestaurarAsync");
+                Assert.True(Entorno.De<Label>(f, "_final").Visible);
+
+                Fila(b).Selected = true;
+                Assert.True(Entorno.De<RadioButton>(f, "_encima").Checked);
+                Assert.True(Entorno.De<Panel>(f, "_aviso").Visible);
+                Entorno.De<TextBox>(f, "_confirmar").Text = b;
+                Assert.True(Entorno.De<Button>(f, "_restaurar").Enabled);
             });
         }
         finally { entorno.Config.Guardar(); }
