@@ -191,10 +191,11 @@ internal sealed class FormAjustes : Form
 
         bool avisos = _avisar.Checked;
         // _probar follows the alerts checkbox because LeerAvisos skips every check when alerts are
-        // off, so a test would otherwise run unchecked.
+        // off, so a test would otherwise run unchecked. While a test is being sent (Guardar off) it
+        // stays off.
         _servidor.Enabled = _puerto.Enabled = _ssl.Enabled = _usuario.Enabled =
-            _claveCorreo.Enabled = _remitente.Enabled = _destinatarios.Enabled =
-            _probar.Enabled = avisos;
+            _claveCorreo.Enabled = _remitente.Enabled = _destinatarios.Enabled = avisos;
+        _probar.Enabled = avisos && _guardar.Enabled;
     }
 
     private void Mostrar(bool bien, string texto)
