@@ -294,7 +294,7 @@ internal sealed class FormAutomaticas : Form
                         + servidor + ": " + e.Message);
                     // Si no se ha podido comprobar, se da por perdido: las copias automáticas
                     // no van a poder hacer esta copia y es mejor avisarlo.
-                    sinPermiso.Add(servidor);
+                    if (!sinPermiso.Contains(servidor)) sinPermiso.Add(servidor);
                 }
             }
             Mostrar(Estilo.TextoEtiqueta, "");
@@ -398,11 +398,15 @@ internal sealed class FormAutomaticas : Form
             return;
         }
 
-        if (n.Activa && !await PrepararSqlServerAsync()) return;
-
-        // Both buttons stay disabled during the elevated step so a second save or test cannot run
-        // alongside it.
+        // Both buttons stay disabled during the permission checks and the elevated step so a second
+        // save or test cannot run alongside them.
         _aceptar.Enabled = _probar.Enabled = false;
+        if (n.Activa && !await PrepararSqlServerAsync())
+        {
+            if (!IsDisposed) { _aceptar.Enabled = true; Actualizar(); }
+            return;
+        }
+
         Mostrar(Estilo.TextoEtiqueta, "Windows le pedirá permiso de administrador para programar las copias. Acéptelo.");
         try
         {
