@@ -53,8 +53,9 @@ internal static class Estilo
 			using Stream? s = Recurso(nombre);
 			// The stream closes at the end of the using block; copying into a new Bitmap leaves
 			// the result independent of it, since an image read by FromStream needs its stream to
-			// stay open.
-			return s == null ? null : new System.Drawing.Bitmap(System.Drawing.Image.FromStream(s));
+			// stay open. The image read from the stream is released once copied.
+			using System.Drawing.Image? leida = s == null ? null : System.Drawing.Image.FromStream(s);
+			return leida == null ? null : new System.Drawing.Bitmap(leida);
 		}
 		catch { return null; } // una imagen dañada no debe impedir abrir el programa
 	}
