@@ -80,7 +80,7 @@ internal sealed class FormRestaurar : Form
         _lista.Columns.Add("Tamaño", Estilo.Px(this, 100), HorizontalAlignment.Right);
         _lista.Columns.Add("Tipo", Estilo.Px(this, 130));
         // Otra copia elegida: el resultado de la restauración anterior deja sitio al aviso.
-        _lista.SelectedIndexChanged += (_, _) => { _final.Visible = false; Actualizar(); };
+        _lista.SelectedIndexChanged += (_, _) => { _final!.Visible = false; Actualizar(); };
         e.Controls.Add(_lista);
 
         _encima = new RadioButton
