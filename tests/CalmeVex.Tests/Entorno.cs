@@ -18,7 +18,7 @@ public sealed class Entorno : IDisposable
 
     /// <summary>La carpeta del proyecto, la que tiene CalmeVex.slnx.</summary>
     public static string Raiz { get; } = BuscarRaiz(AppContext.BaseDirectory);
-    public static string Exe { get; } = Path.Combine(Raiz, "002_CalmeVex", "bin", "Debug", "net48", "CalmeVex.exe");
+    public static string Exe { get; } = Path.Combine(Raiz, "CalmeVex", "bin", "Debug", "net48", "CalmeVex.exe");
 
     private static string BuscarRaiz(string d) => File.Exists(Path.Combine(d, "CalmeVex.slnx")) ? d : BuscarRaiz(Path.GetDirectoryName(d)!);
 
