@@ -11,7 +11,7 @@ public static class Cifrado
     /// La contraseña de cifrado y descifrado que tiene guardada este puesto. Vacía si no hay
     /// ninguna.
     /// </summary>
-    public static string ContrasenaGuardada() => Secretos.Obtener("cifrado");
+    public static string ContrasenaGuardada() => Secretos.Obtener(Secretos.ClaveCifrado);
 
     public static bool EstaCifrado(string fichero) => fichero.EndsWith(Sufijo, StringComparison.OrdinalIgnoreCase);
 

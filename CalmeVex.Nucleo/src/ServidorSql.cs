@@ -62,7 +62,7 @@ public static class ServidorSql
         else
         {
             b.UserID = config.Usuario;
-            b.Password = contrasena ?? Secretos.Obtener("sqlserver") ?? "";
+            b.Password = contrasena ?? Secretos.Obtener(Secretos.ClaveSqlServer) ?? "";
         }
         return b.ConnectionString;
     }

@@ -27,7 +27,7 @@ internal sealed class FormAjustes : Form
     /// Read once when the window opens; it picks the hint under the password boxes and lets Guardar
     /// accept an empty encryption password.
     /// </summary>
-    private readonly bool _habiaClave = Secretos.Tiene("cifrado");
+    private readonly bool _habiaClave = Secretos.Tiene(Secretos.ClaveCifrado);
 
     private readonly CheckBox _avisar;
     private readonly TextBox _servidor;
@@ -131,7 +131,7 @@ internal sealed class FormAjustes : Form
         p.Controls.Add(_claveCorreo);
         // Shows only whether an SMTP secret exists; the label is blank otherwise, and the secret
         // itself is not loaded.
-        p.Controls.Add(Estilo.Etiqueta(Secretos.Tiene("smtp") ? "Guardada." : "",
+        p.Controls.Add(Estilo.Etiqueta(Secretos.Tiene(Secretos.ClaveSmtp) ? "Guardada." : "",
             410, 398, 126, 20, 9f));
 
         p.Controls.Add(Estilo.Etiqueta("Remitente", 44, 430, 130, 22));
@@ -366,14 +366,14 @@ internal sealed class FormAjustes : Form
             // configuration keeps its earlier values on disk.
             if (ponerClave)
             {
-                Secretos.Guardar("cifrado", _clave1.Text);
+                Secretos.Guardar(Secretos.ClaveCifrado, _clave1.Text);
             }
 
             // The SMTP password is stored only when alerts are on and a new one was typed;
             // otherwise the stored one stays untouched.
             if (avisos.Activo && _claveCorreo.Text.Length > 0)
             {
-                Secretos.Guardar("smtp", _claveCorreo.Text);
+                Secretos.Guardar(Secretos.ClaveSmtp, _claveCorreo.Text);
             }
 
             // Turning encryption off only clears this flag; the stored encryption secret is not

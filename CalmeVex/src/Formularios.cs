@@ -98,7 +98,7 @@ internal sealed class FormConexion : Form
         string nota;
         // A stored secret takes precedence over the installer credentials when choosing the note,
         // matching the fallback order used elsewhere.
-        if (Secretos.Tiene("postgres"))
+        if (Secretos.Tiene(Secretos.ClavePostgres))
         {
             nota = "Ya hay una contraseña guardada. Déjela en blanco para conservarla.";
         }
@@ -142,7 +142,7 @@ internal sealed class FormConexion : Form
             ForeColor = Estilo.TextoNormal,
             Text = "No tiene contraseña",
             Checked = _config.SqlServer.Usuario.Length > 0
-                      && Secretos.Obtener("sqlserver") == string.Empty,
+                      && Secretos.Obtener(Secretos.ClaveSqlServer) == string.Empty,
         };
         _sinClave.CheckedChanged += (_, _) => ActivarSql();
         cuerpo.Controls.Add(_sinClave);
@@ -153,7 +153,7 @@ internal sealed class FormConexion : Form
 
         cuerpo.Controls.Add(Estilo.Etiqueta(
             "Usuario en blanco: se entra con el usuario de Windows."
-            + (Secretos.Tiene("sqlserver") ? " Hay una contraseña guardada." : ""),
+            + (Secretos.Tiene(Secretos.ClaveSqlServer) ? " Hay una contraseña guardada." : ""),
             140, 360, 372, 20, 9));
 
         _probar = Estilo.Boton("Probar conexión", TipoBoton.Normal, 24, 400, 160, 38);
@@ -270,7 +270,7 @@ internal sealed class FormConexion : Form
         // Usuario escrito y contraseña no: si ya hay una guardada se da por
         // buena.
         if (sql.Usuario.Length > 0 && !_sinClave.Checked && _sqlContrasena.Text.Length == 0
-            && !Secretos.Tiene("sqlserver"))
+            && !Secretos.Tiene(Secretos.ClaveSqlServer))
         {
             Mostrar(bien: false, "Escriba la contraseña del usuario de SQL Server o marque «No tiene contraseña».");
             return false;
@@ -363,14 +363,14 @@ internal sealed class FormConexion : Form
             // La contraseña de PostgreSQL solo se toca si se escribió una.
             if (pg.Activo && _contrasena.Text.Length > 0)
             {
-                Secretos.Guardar("postgres", _contrasena.Text);
+                Secretos.Guardar(Secretos.ClavePostgres, _contrasena.Text);
             }
 
             // The SQL Server secret is written only when a user exists and either the box is
             // marked (saving "") or a password was typed; otherwise the stored one is left alone.
             if (sql.Usuario.Length > 0 && (_sinClave.Checked || _sqlContrasena.Text.Length > 0))
             {
-                Secretos.Guardar("sqlserver", _sinClave.Checked ? string.Empty : _sqlContrasena.Text);
+                Secretos.Guardar(Secretos.ClaveSqlServer, _sinClave.Checked ? string.Empty : _sqlContrasena.Text);
             }
 
             // OK is set only on success, so the caller can tell a save from a plain close.
