@@ -274,7 +274,7 @@ public static class CopiaPostgres
         var final = Path.Combine(dondeBase, $"{carpeta}_{sello}.dump");
         // If the name is taken, the seconds are appended. For example, …_1530.dump becomes
         // …_153007.dump. The encrypted name is checked too.
-        if (File.Exists(final) || File.Exists(final + ".cifrada.zip"))
+        if (File.Exists(final) || File.Exists(final + Cifrado.Sufijo))
             final = Path.Combine(dondeBase, $"{carpeta}_{sello}{DateTime.Now.ToString("ss", CultureInfo.InvariantCulture)}.dump");
         var temporal = final + ".tmp";
 

@@ -26,7 +26,7 @@ public static class ServidorSql
 {
     /// <summary>
     /// Server-side expression, pasted into SQL text, that resolves this SID literal to a login
-    /// name; DarPermisoAlSistemaAsync repeats the same SID inline.
+    /// name; DarPermisoAlSistemaAsync repeats the same SID inline in its sys.server_principals check.
     /// </summary>
     private const string CuentaSistema = "SUSER_SNAME(0x010100000000000512000000)";
 
@@ -242,7 +242,7 @@ public static class ServidorSql
             // LOGIN takes a literal name. Only then does it add the login to sysadmin, which needs
             // the login to exist; running it again just repeats the role grant.
             await EjecutarAsync(config, servidor,
-                "DECLARE @n sysname = SUSER_SNAME(0x010100000000000512000000); "
+                "DECLARE @n sysname = " + CuentaSistema + "; "
                 + "DECLARE @s nvarchar(600); "
                 + "IF @n IS NULL RAISERROR('No se encuentra la cuenta del sistema de Windows.', 16, 1); "
                 + "IF NOT EXISTS (SELECT 1 FROM sys.server_principals WHERE sid = 0x010100000000000512000000) "

@@ -12,7 +12,7 @@ internal static class CompatTexto
     public static string[] Split(this string texto, char separador, StringSplitOptions opciones)
     {
         IEnumerable<string> partes = texto.Split(new[] { separador });
-        if (((int)opciones & 2) != 0) partes = partes.Select(p => p.Trim());
+        if ((opciones & StringSplitOptions.TrimEntries) != 0) partes = partes.Select(p => p.Trim());
         if ((opciones & StringSplitOptions.RemoveEmptyEntries) != 0) partes = partes.Where(p => p.Length > 0);
         return partes.ToArray();
     }
