@@ -47,13 +47,13 @@ public static class Cifrado
                 {
                     zos.SetLevel(1); // minimo: solo cifra, no comprime
                     zos.Password = contrasena;
-                    var site = new ZipEntry(ZipEntry.CleanName(Path.GetFileName(fichero)))
+                    var elemento = new ZipEntry(ZipEntry.CleanName(Path.GetFileName(fichero)))
                     {
                         AESKeySize = 256,
                         DateTime = File.GetLastWriteTime(fichero),
                         Size = entrada.Length,
                     };
-                    zos.PutNextEntry(site);
+                    zos.PutNextEntry(elemento);
                     var buffer = new byte[1024 * 1024];
                     int leidos;
                     while ((leidos = entrada.Read(buffer, 0, buffer.Length)) > 0)

@@ -26,7 +26,7 @@ internal sealed class FormAutomaticas : Form
     /// </summary>
     private readonly CheckBox[] _dias = new CheckBox[7];
     private readonly NumericUpDown _diaMes;
-    private readonly NumericUpDown _guardar;
+    private readonly NumericUpDown _copiasAGuardar;
     private readonly DateTimePicker _hora;
     private readonly TextBox _destino;
     private readonly Label _etDias;
@@ -146,7 +146,7 @@ internal sealed class FormAutomaticas : Form
         cuerpo.Controls.Add(_examinar);
 
         cuerpo.Controls.Add(Estilo.Etiqueta("Copias que se guardan", 24, 274, 150, 22, 10f));
-        _guardar = new NumericUpDown
+        _copiasAGuardar = new NumericUpDown
         {
             Location = new Point(180, 272),
             Size = new Size(70, 27),
@@ -156,7 +156,7 @@ internal sealed class FormAutomaticas : Form
             Font = Estilo.Fuente(10f),
             BackColor = Estilo.Campo
         };
-        cuerpo.Controls.Add(_guardar);
+        cuerpo.Controls.Add(_copiasAGuardar);
         cuerpo.Controls.Add(Estilo.Etiqueta("de cada base. Las más antiguas se borran solas.", 260, 274, 320, 22, 9f));
 
         // A single status line shared by every step. Each message replaces the previous one.
@@ -215,7 +215,7 @@ internal sealed class FormAutomaticas : Form
         bool mensual = _frecuencia.SelectedIndex == 2;
 
         _frecuencia.Enabled = _hora.Enabled = _destino.Enabled = activa;
-        _examinar.Enabled = _guardar.Enabled = activa;
+        _examinar.Enabled = _copiasAGuardar.Enabled = activa;
 
         _etDias.Visible = semanal;
         foreach (CheckBox d in _dias) { d.Visible = semanal; d.Enabled = activa; }
@@ -371,7 +371,7 @@ internal sealed class FormAutomaticas : Form
     {
         // ActivadaEl is stamped on every save, including a deactivation. Hora uses invariant
         // "HH:mm" so the constructor's split on ':' can read it back.
-        ConfigAutomatica n = new()
+        ConfigAutomatica nueva = new()
         {
             Activa = _activa.Checked,
             Frecuencia = _frecuencia.SelectedIndex == 1 ? "Semanal"
@@ -380,19 +380,19 @@ internal sealed class FormAutomaticas : Form
             DiaMes = (int)_diaMes.Value,
             Hora = _hora.Value.ToString("HH:mm", CultureInfo.InvariantCulture),
             Destino = _destino.Text.Trim(),
-            CopiasAGuardar = (int)_guardar.Value,
+            CopiasAGuardar = (int)_copiasAGuardar.Value,
             ActivadaEl = DateTime.Now
         };
 
         // Both checks apply only when enabling, so a schedule can be switched off with an empty
         // folder or no weekdays.
-        if (n.Activa && n.Destino.Length == 0)
+        if (nueva.Activa && nueva.Destino.Length == 0)
         {
             Mostrar(Estilo.Rojo, "Elija la carpeta donde se guardarán las copias.");
             return;
         }
 
-        if (n.Activa && n.Frecuencia == "Semanal" && n.DiasSemana.Count == 0)
+        if (nueva.Activa && nueva.Frecuencia == "Semanal" && nueva.DiasSemana.Count == 0)
         {
             Mostrar(Estilo.Rojo, "Marque al menos un día de la semana.");
             return;
@@ -401,7 +401,7 @@ internal sealed class FormAutomaticas : Form
         // Both buttons stay disabled during the permission checks and the elevated step so a second
         // save or test cannot run alongside them.
         _aceptar.Enabled = _probar.Enabled = false;
-        if (n.Activa && !await PrepararSqlServerAsync())
+        if (nueva.Activa && !await PrepararSqlServerAsync())
         {
             if (!IsDisposed) { _aceptar.Enabled = true; Actualizar(); }
             return;
@@ -411,17 +411,17 @@ internal sealed class FormAutomaticas : Form
         try
         {
             using CancellationTokenSource limite = new(TimeSpan.FromMinutes(3));
-            if (n.Activa)
-                await Programador.ActivarAsync(n, Application.ExecutablePath, limite.Token);
+            if (nueva.Activa)
+                await Programador.ActivarAsync(nueva, Application.ExecutablePath, limite.Token);
             else if (_config.Automatica.Activa)
                 await Programador.DesactivarAsync(limite.Token);
 
             // Reached only after Programador succeeds. Every catch skips it, so the stored
             // schedule and the system task stay consistent.
-            _config.Automatica = n;
+            _config.Automatica = nueva;
             _config.Guardar();
-            Mostrar(n.Activa ? Estilo.Verde : Estilo.Ambar, n.Activa
-                ? "Copias automáticas activadas. Próxima copia: " + Cuando(Programador.ProximaEjecucion(n, DateTime.Now)) + "."
+            Mostrar(nueva.Activa ? Estilo.Verde : Estilo.Ambar, nueva.Activa
+                ? "Copias automáticas activadas. Próxima copia: " + Cuando(Programador.ProximaEjecucion(nueva, DateTime.Now)) + "."
                 : "Copias automáticas desactivadas. A partir de ahora las copias solo se hacen con «Copiar ahora».");
         }
         catch (ErrorClaro e) { Mostrar(Estilo.Rojo, e.Message); }

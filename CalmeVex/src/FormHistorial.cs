@@ -14,9 +14,9 @@ internal sealed class FormHistorial : Form
 {
     public FormHistorial()
     {
-        Panel t = Estilo.Aplicar(this, "Historial", 900, 480, mostrarTitulo: false);
+        Panel cuerpo = Estilo.Aplicar(this, "Historial", 900, 480, mostrarTitulo: false);
 
-        t.Controls.Add(Estilo.Etiqueta("Historial de copias", 24, 18, 600, 30, 14f, FontStyle.Bold, Estilo.TextoNormal));
+        cuerpo.Controls.Add(Estilo.Etiqueta("Historial de copias", 24, 18, 600, 30, 14f, FontStyle.Bold, Estilo.TextoNormal));
 
         ListView lista = new()
         {
@@ -57,13 +57,13 @@ internal sealed class FormHistorial : Form
             }
             lista.Items.Add(fila);
         }
-        t.Controls.Add(lista);
+        cuerpo.Controls.Add(lista);
 
         if (entradas.Count == 0)
         {
             // This notice and the log button share the same place; only one of them is visible,
             // depending on whether there are entries.
-            t.Controls.Add(Estilo.Etiqueta("Todavía no hay ninguna copia.", 24, 424, 400, 22));
+            cuerpo.Controls.Add(Estilo.Etiqueta("Todavía no hay ninguna copia.", 24, 424, 400, 22));
         }
 
         Button log = Estilo.Boton("Abrir la carpeta del registro", TipoBoton.Normal, 24, 428, 220, 38);
@@ -87,11 +87,11 @@ internal sealed class FormHistorial : Form
                 Registro.Escribir("Abrir registro: " + ex.Message);
             }
         };
-        t.Controls.Add(log);
+        cuerpo.Controls.Add(log);
 
         Button cerrar = Estilo.Boton("Cerrar", TipoBoton.Cerrar, 756, 428, 120, 38);
         cerrar.Click += (_, _) => Close();
-        t.Controls.Add(cerrar);
+        cuerpo.Controls.Add(cerrar);
         // Enter closes the window.
         AcceptButton = cerrar;
 

@@ -52,21 +52,21 @@ internal sealed class FormRestaurar : Form
 
     public FormRestaurar()
     {
-        var e = Estilo.Aplicar(this, "Restaurar una copia", 660, 630, mostrarMarca: false);
+        var cuerpo = Estilo.Aplicar(this, "Restaurar una copia", 660, 630, mostrarMarca: false);
 
-        e.Controls.Add(Estilo.Etiqueta("Elija la copia que quiere restaurar", 24, 16, 600, 30, 14f, FontStyle.Bold, Estilo.TextoNormal));
+        cuerpo.Controls.Add(Estilo.Etiqueta("Elija la copia que quiere restaurar", 24, 16, 600, 30, 14f, FontStyle.Bold, Estilo.TextoNormal));
 
-        e.Controls.Add(Estilo.Etiqueta("Carpeta de las copias", 24, 50, 300, 22));
+        cuerpo.Controls.Add(Estilo.Etiqueta("Carpeta de las copias", 24, 50, 300, 22));
         _carpeta = Estilo.Caja(24, 74, 500);
         // Uses the default destination when one is set, otherwise the folder of the automatic
         // backups.
         _carpeta.Text = !string.IsNullOrWhiteSpace(_config.DestinoPorDefecto) ? _config.DestinoPorDefecto : _config.Automatica.Destino;
         // Re-scans when the user leaves the box after typing a path by hand.
         _carpeta.Leave += (_, _) => BuscarCopias();
-        e.Controls.Add(_carpeta);
+        cuerpo.Controls.Add(_carpeta);
         _examinar = Estilo.Boton("Examinar", TipoBoton.Normal, 534, 72, 102, 30);
         _examinar.Click += (_, _) => Examinar();
-        e.Controls.Add(_examinar);
+        cuerpo.Controls.Add(_examinar);
 
         _lista = new ListView
         {
@@ -81,7 +81,7 @@ internal sealed class FormRestaurar : Form
         _lista.Columns.Add("Tipo", Estilo.Px(this, 130));
         // Otra copia elegida: el resultado de la restauración anterior deja sitio al aviso.
         _lista.SelectedIndexChanged += (_, _) => { _final!.Visible = false; Actualizar(); };
-        e.Controls.Add(_lista);
+        cuerpo.Controls.Add(_lista);
 
         _encima = new RadioButton
         {
@@ -89,7 +89,7 @@ internal sealed class FormRestaurar : Form
             Text = "En su sitio, con el mismo nombre (recomendado)",
         };
         _encima.CheckedChanged += (_, _) => Actualizar();
-        e.Controls.Add(_encima);
+        cuerpo.Controls.Add(_encima);
 
         // Starts checked, so the new-base mode is the default before any copy is chosen.
         _nueva = new RadioButton
@@ -98,10 +98,10 @@ internal sealed class FormRestaurar : Form
             Checked = true, Text = "En una base nueva, solo para consultar los datos (el programa no la abre)",
         };
         _nueva.CheckedChanged += (_, _) => Actualizar();
-        e.Controls.Add(_nueva);
+        cuerpo.Controls.Add(_nueva);
         _detalle = Estilo.Etiqueta("", 44, 324, 592, 36, 9f);
         _detalle.TextAlign = ContentAlignment.TopLeft;
-        e.Controls.Add(_detalle);
+        cuerpo.Controls.Add(_detalle);
 
         _aviso = new Panel { Location = new Point(24, 362), Size = new Size(612, 132), BackColor = Estilo.FondoRojo, Visible = false };
         _textoAviso = new Label { Location = new Point(12, 8), Size = new Size(588, 84),
@@ -113,30 +113,30 @@ internal sealed class FormRestaurar : Form
         _confirmar.BackColor = Color.White;
         _confirmar.TextChanged += (_, _) => Actualizar();
         _aviso.Controls.Add(_confirmar);
-        e.Controls.Add(_aviso);
+        cuerpo.Controls.Add(_aviso);
 
         _barra = new ProgressBar { Location = new Point(24, 504), Size = new Size(612, 8),
             Style = ProgressBarStyle.Marquee, MarqueeAnimationSpeed = 30, Visible = false };
-        e.Controls.Add(_barra);
+        cuerpo.Controls.Add(_barra);
         _progreso = Estilo.Etiqueta("", 24, 514, 612, 22, 10f);
-        e.Controls.Add(_progreso);
+        cuerpo.Controls.Add(_progreso);
 
         // Sits over almost the same area as _aviso; Actualizar keeps the warning hidden while this
         // result is visible.
         _final = Estilo.Etiqueta("", 24, 364, 612, 136, 10f, FontStyle.Bold);
         _final.TextAlign = ContentAlignment.TopLeft;
         _final.Visible = false;
-        e.Controls.Add(_final);
+        cuerpo.Controls.Add(_final);
 
         _restaurar = Estilo.Boton("Restaurar", TipoBoton.Principal, 346, 574, 150, 38);
         _restaurar.Enabled = false;
         // The handler is an async lambda, so exceptions after the first await surface through the
         // application's global handlers rather than here.
         _restaurar.Click += async (_, _) => await RestaurarAsync();
-        e.Controls.Add(_restaurar);
+        cuerpo.Controls.Add(_restaurar);
         _cerrar = Estilo.Boton("Cerrar", TipoBoton.Cerrar, 506, 574, 130, 38);
         _cerrar.Click += (_, _) => Close();
-        e.Controls.Add(_cerrar);
+        cuerpo.Controls.Add(_cerrar);
 
         // The copies come from a local folder and are listed first, so the list fills without
         // waiting up to 45 seconds for the servers.
@@ -156,16 +156,16 @@ internal sealed class FormRestaurar : Form
         {
             using var limite = new CancellationTokenSource(TimeSpan.FromSeconds(45));
             await Catalogo.CompletarSqlAsync(_config, limite.Token);
-            var res = await Catalogo.ListarAsync(_config, limite.Token);
-            _basesPostgres = res.Bases.Where(b => !b.EsSql).Select(b => b.Nombre).ToList();
-            _basesSql = res.Bases.Where(b => b.EsSql).Select(b => b.Nombre).Distinct().ToList();
+            var catalogo = await Catalogo.ListarAsync(_config, limite.Token);
+            _basesPostgres = catalogo.Bases.Where(b => !b.EsSql).Select(b => b.Nombre).ToList();
+            _basesSql = catalogo.Bases.Where(b => b.EsSql).Select(b => b.Nombre).Distinct().ToList();
             // Clearing _anterior makes the next Actualizar choose the default mode again using the
             // fresh existence data.
             _anterior = null;
             // The form may have closed while the awaits ran.
             if (!IsDisposed) Actualizar();
         }
-        catch (Exception t) { Registro.Escribir("Restaurar, cargar bases: " + t.Message); }
+        catch (Exception ex) { Registro.Escribir("Restaurar, cargar bases: " + ex.Message); }
     }
 
     /// <summary>Elige la carpeta de las copias.</summary>
