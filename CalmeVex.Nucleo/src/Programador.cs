@@ -197,12 +197,12 @@ public static class Programador
 
         // La ultima vez que tendria que haberse hecho y seguro que ya ha pasado.
         DateTime? previa = null;
-        DateTime g = ProximaEjecucion(a, ahora.AddDays(-35));
+        DateTime siguiente = ProximaEjecucion(a, ahora.AddDays(-35));
         // Starting 35 days back, each step moves to the next planned time and the last one at
         // least 3 hours old is kept. Example, daily at 22:00 with ahora Tuesday 10:00: the limit
         // is Tuesday 07:00, so previa ends as Monday 22:00. Planned times fall at most once a day,
         // so 35 days stay under the 60-step cap.
-        for (int i = 0; i < 60 && g <= ahora.AddHours(-3); i++) { previa = g; g = ProximaEjecucion(a, g); }
+        for (int i = 0; i < 60 && siguiente <= ahora.AddHours(-3); i++) { previa = siguiente; siguiente = ProximaEjecucion(a, siguiente); }
         // A planned time at or before activation does not count, e.g. activating Monday 23:00
         // means Monday 22:00 was never due.
         if (previa is null || previa <= a.ActivadaEl) return null;

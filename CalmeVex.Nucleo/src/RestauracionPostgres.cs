@@ -77,7 +77,7 @@ public static class RestauracionPostgres
 
             // The list is the root plus its immediate subfolders only, with no deeper recursion.
             string[] dirs = [carpeta, .. Directory.GetDirectories(carpeta)];
-            foreach (string ficheros in dirs.SelectMany(d =>
+            foreach (string fichero in dirs.SelectMany(d =>
             {
                 // A folder that cannot be read yields no files instead of ending the whole search.
                 try
@@ -94,7 +94,7 @@ public static class RestauracionPostgres
             {
                 // Interpretar returns null for names that do not fit the pattern, so the wildcard
                 // search only narrows the candidates.
-                var c = Interpretar(Path.GetFileName(ficheros), new FileInfo(ficheros).Length, ficheros);
+                var c = Interpretar(Path.GetFileName(fichero), new FileInfo(fichero).Length, fichero);
                 if (c != null) encontradas.Add(c);
             }
 
@@ -114,13 +114,13 @@ public static class RestauracionPostgres
     {
         // The comparison ignores case, so a name already taken with different casing also counts
         // as taken.
-        var en = existentes.ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var ocupados = existentes.ToHashSet(StringComparer.OrdinalIgnoreCase);
         string candidata = nombreBase + "_restaurada_" + DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
-        if (!en.Contains(candidata)) return candidata;
+        if (!ocupados.Contains(candidata)) return candidata;
         // The first free name among candidata_2, candidata_3 and so on is returned. The set is
         // finite, so the loop always ends.
         for (int n = 2; ; n++)
-            if (!en.Contains(candidata + "_" + n)) return candidata + "_" + n;
+            if (!ocupados.Contains(candidata + "_" + n)) return candidata + "_" + n;
     }
 
     /// <summary>

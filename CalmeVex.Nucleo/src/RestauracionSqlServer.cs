@@ -55,13 +55,13 @@ public static class RestauracionSqlServer
             {
                 try
                 {
-                    var s = await ServidorSql.FilasAsync(sql, candidato, "RESTORE HEADERONLY FROM DISK = " + ServidorSql.Literal(copia.Ruta), ct).ConfigureAwait(false);
-                    if (s.Count == 0)
+                    var cabecera = await ServidorSql.FilasAsync(sql, candidato, "RESTORE HEADERONLY FROM DISK = " + ServidorSql.Literal(copia.Ruta), ct).ConfigureAwait(false);
+                    if (cabecera.Count == 0)
                     {
                         motivos.Add(candidato + ": la cabecera no devuelve datos.");
                         continue;
                     }
-                    string origen = s[0].GetValueOrDefault("ServerName") ?? "";
+                    string origen = cabecera[0].GetValueOrDefault("ServerName") ?? "";
                     // The instance is whatever follows the first backslash of ServerName:
                     // "PC1\SQLEXPRESS" gives "SQLEXPRESS", and "PC1" gives an empty string for a
                     // default instance.
@@ -75,7 +75,7 @@ public static class RestauracionSqlServer
                             ? !candidato.Contains('\\')
                             : candidato.EndsWith("\\" + instancia, StringComparison.OrdinalIgnoreCase));
                     capaces.Add((candidato, propio));
-                    Registro.Escribir($"Cabecera leida en {candidato}: copia hecha en {origen}, base {s[0].GetValueOrDefault("DatabaseName")}. Es su instancia: {propio}");
+                    Registro.Escribir($"Cabecera leida en {candidato}: copia hecha en {origen}, base {cabecera[0].GetValueOrDefault("DatabaseName")}. Es su instancia: {propio}");
                 }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception ex)
@@ -89,19 +89,19 @@ public static class RestauracionSqlServer
             // Ordering by the bool descending puts matching instances first, and the stable sort
             // keeps configuration order within each group; the loop stops at the first server
             // whose VERIFYONLY succeeds.
-            foreach (var (Servidor, _) in capaces.OrderByDescending(x => x.Propio))
+            foreach (var (candidato, _) in capaces.OrderByDescending(x => x.Propio))
             {
                 try
                 {
-                    await ServidorSql.EjecutarAsync(sql, Servidor, "RESTORE VERIFYONLY FROM DISK = " + ServidorSql.Literal(copia.Ruta), ct).ConfigureAwait(false);
-                    servidor = Servidor;
+                    await ServidorSql.EjecutarAsync(sql, candidato, "RESTORE VERIFYONLY FROM DISK = " + ServidorSql.Literal(copia.Ruta), ct).ConfigureAwait(false);
+                    servidor = candidato;
                     break;
                 }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception ex)
                 {
-                    motivos.Add(Servidor + ": " + ex.Message.Split('\n')[0].Trim());
-                    Registro.Escribir($"RESTORE VERIFYONLY en {Servidor} fallo: {ex}");
+                    motivos.Add(candidato + ": " + ex.Message.Split('\n')[0].Trim());
+                    Registro.Escribir($"RESTORE VERIFYONLY en {candidato} fallo: {ex}");
                 }
             }
             if (servidor.Length == 0)
@@ -178,13 +178,13 @@ public static class RestauracionSqlServer
                     throw new ErrorClaro($"Hay {sesiones} conexión(es) abiertas con la base {copia.Base}. Cierre el programa en todos los puestos y vuelva a intentarlo. Sus datos actuales no se han tocado.");
 
                 // 5. Intercambiar los nombres.
-                string viva = copia.Base + "_anterior_" + sello;
+                string anterior = copia.Base + "_anterior_" + sello;
                 progreso?.Report("Guardando la base anterior y poniendo la restaurada en su lugar…");
                 // The first rename still honours cancellation, but the second and the rollback run
                 // with CancellationToken.None, so a cancel cannot strike between them and leave no
                 // database under the original name.
                 await ServidorSql.EjecutarAsync(sql, servidor,
-                    "ALTER DATABASE " + ServidorSql.Identificador(copia.Base) + " MODIFY NAME = " + ServidorSql.Identificador(viva), ct).ConfigureAwait(false);
+                    "ALTER DATABASE " + ServidorSql.Identificador(copia.Base) + " MODIFY NAME = " + ServidorSql.Identificador(anterior), ct).ConfigureAwait(false);
                 try
                 {
                     await ServidorSql.EjecutarAsync(sql, servidor,
@@ -196,7 +196,7 @@ public static class RestauracionSqlServer
                     // Puts the live database back under its own name; after the rethrow, creada
                     // still names the temporary database, so the cleanup drops it.
                     await ServidorSql.EjecutarAsync(sql, servidor,
-                        "ALTER DATABASE " + ServidorSql.Identificador(viva) + " MODIFY NAME = " + ServidorSql.Identificador(copia.Base),
+                        "ALTER DATABASE " + ServidorSql.Identificador(anterior) + " MODIFY NAME = " + ServidorSql.Identificador(copia.Base),
                         CancellationToken.None).ConfigureAwait(false);
                     throw;
                 }
@@ -204,8 +204,8 @@ public static class RestauracionSqlServer
                 // cleanup.
                 creada = "";
                 r.BaseFinal = copia.Base;
-                r.BaseAnterior = viva;
-                r.Detalle = $"Restaurada encima de {copia.Base} ({tablas} tablas) en SQL Server {servidor}. La base anterior se conserva como {viva}.";
+                r.BaseAnterior = anterior;
+                r.Detalle = $"Restaurada encima de {copia.Base} ({tablas} tablas) en SQL Server {servidor}. La base anterior se conserva como {anterior}.";
             }
             else
             {
