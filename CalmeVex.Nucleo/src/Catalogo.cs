@@ -175,15 +175,14 @@ public static class Catalogo
             try
             {
                 Directory.CreateDirectory(destino);
-                // El mismo sello que las de PostgreSQL de esta copia.
-                string sello = selloComun;
                 Registro.Escribir($"--- Copia {tipo} de SQL Server: {sqlServer.Count} base(s) a {destino}");
                 for (int i = 0; i < sqlServer.Count; i++)
                 {
                     ct.ThrowIfCancellationRequested();
                     progreso?.Report($"Copiando {sqlServer[i].Nombre} ({i + 1} de {sqlServer.Count}, SQL Server)…");
+                    // El mismo sello que las de PostgreSQL de esta copia.
                     var r = await CopiaSqlServer.CopiarBaseAsync(config.SqlServer, sqlServer[i].Servidor,
-                        sqlServer[i].Nombre, destino, sello, progreso, ct).ConfigureAwait(false);
+                        sqlServer[i].Nombre, destino, selloComun, progreso, ct).ConfigureAwait(false);
                     total.Bases.Add(r);
                     Historial.Anotar(new EntradaHistorial
                     {
@@ -317,7 +316,7 @@ public static class Catalogo
             if (Directory.Exists(carpetaServidor))
             {
                 foreach (string f in Directory.GetFiles(carpetaServidor, "servidor_*.sql")
-                    .Where(f => System.IO.File.GetLastWriteTime(f) >= inicio.AddSeconds(-2)))
+                    .Where(f => File.GetLastWriteTime(f) >= inicio.AddSeconds(-2)))
                 {
                     try
                     {

@@ -35,7 +35,7 @@ public static class Cifrado
         {
             string destino = fichero + Sufijo;
             string temporal = destino + ".tmp";
-            if (System.IO.File.Exists(destino))
+            if (File.Exists(destino))
                 throw new Exception("ya existe una copia cifrada con ese nombre: " + destino);
 
             try

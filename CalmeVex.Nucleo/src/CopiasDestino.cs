@@ -2,18 +2,13 @@
  * Holds data only: a record for a backup found at the destination, defaulting to PostgreSQL,
  * unencrypted and no package, and a mutable restore result filled in step by step.
  */
-using System.Buffers;
-using System.IO.Compression;
-using System.Net.Sockets;
-using System.Text.Json;
-
 namespace CalmeVex.Nucleo;
 
 /// <summary>
 /// Una copia que hay en el destino.
 /// </summary>
 public sealed record CopiaEncontrada(string Base, DateTime Fecha, long Bytes, string Ruta,
-    string Motor = "PostgreSQL", bool Cifrada = false, string Paquete = null);
+    string Motor = "PostgreSQL", bool Cifrada = false, string? Paquete = null);
 
 /// <summary>
 /// Resultado de una restauración: la base final, avisos y duración real.

@@ -33,7 +33,6 @@ public static class Retencion
                 var sobrantes = grupo
                     .Where(c => automaticas.Contains(c.Ruta) || automaticas.Contains(Cifrado.SinSufijo(c.Ruta)))
                     .OrderByDescending(c => c.Fecha)
-                    .ToList()
                     .Skip(copiasAGuardar);
                 foreach (CopiaEncontrada c in sobrantes)
                 {

@@ -176,13 +176,13 @@ internal static class Estilo
 		f.Controls.Add(contenido);
 
 		// Filete naranja bajo la zona de contenido.
-		int afuera = CabeceraAlto + RayaAlto + alto;
-		// For alto 300, afuera is 367: the lower strip covers 367–369 and the footer starts at
+		int finContenido = CabeceraAlto + RayaAlto + alto;
+		// For alto 300, finContenido is 367: the lower strip covers 367–369 and the footer starts at
 		// 370.
-		f.Controls.Add(new Panel { Location = new System.Drawing.Point(0, afuera), Size = new System.Drawing.Size(ancho, RayaAlto), BackColor = Naranja });
+		f.Controls.Add(new Panel { Location = new System.Drawing.Point(0, finContenido), Size = new System.Drawing.Size(ancho, RayaAlto), BackColor = Naranja });
 
 		// Pie oscuro con el nombre del programa y su versión.
-		var pie = new Panel { Location = new System.Drawing.Point(0, afuera + RayaAlto), Size = new System.Drawing.Size(ancho, PieAlto), BackColor = Pie };
+		var pie = new Panel { Location = new System.Drawing.Point(0, finContenido + RayaAlto), Size = new System.Drawing.Size(ancho, PieAlto), BackColor = Pie };
 		Version? v = Assembly.GetExecutingAssembly().GetName().Version;
 		string version = v == null ? "" : $"versión {v.Major}.{v.Minor}.{v.Build}";
 		pie.Controls.Add(Etiqueta("CalmeVex  ·  " + version, 20, 3,
@@ -234,7 +234,7 @@ internal static class Estilo
 	{
 		// The font is bold for Principal and Cerrar and regular for Normal; the height defaults to
 		// 38 design pixels.
-		var b = new BotonPildora
+		return new BotonPildora
 		{
 			Text = texto,
 			Tipo = tipo,
@@ -242,7 +242,6 @@ internal static class Estilo
 			Size = new System.Drawing.Size(ancho, alto),
 			Font = Fuente(10f, tipo == TipoBoton.Normal ? System.Drawing.FontStyle.Regular : System.Drawing.FontStyle.Bold),
 		};
-		return b;
 	}
 
 	public static Label Etiqueta(string texto, int x, int y, int ancho, int alto = 22, float tamano = 10f,
@@ -250,7 +249,7 @@ internal static class Estilo
 	{
 		// The transparent background shows the parent's colour, white in the header and dark in
 		// the footer; without a colour argument, the text uses TextoEtiqueta.
-		var l = new Label
+		return new Label
 		{
 			Text = texto,
 			Location = new System.Drawing.Point(x, y),
@@ -260,7 +259,6 @@ internal static class Estilo
 			BackColor = System.Drawing.Color.Transparent,
 			TextAlign = System.Drawing.ContentAlignment.MiddleLeft,
 		};
-		return l;
 	}
 
 	/// <summary>

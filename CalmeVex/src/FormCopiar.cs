@@ -602,7 +602,7 @@ internal sealed class FormCopiar : Form
         var documentos = r.Bases.Count(b => b.Correcta && b.Motor == "Documentos");
         var mal = r.Bases.Where(b => !b.Correcta).ToList();
         var lineas = new List<string>();
-        var estoSi = bien + documentos;
+        var copiadas = bien + documentos;
         // Example: two good bases and one documents folder give "2 bases y sus documentos"; two
         // folders would give "y 2 carpetas de documentos".
         var resumen = bien == 1 ? "1 base" : bien + " bases";
@@ -613,7 +613,7 @@ internal sealed class FormCopiar : Form
         }
         else
         {
-            if (estoSi > 0) lineas.Add("Se han copiado bien " + resumen + ".");
+            if (copiadas > 0) lineas.Add("Se han copiado bien " + resumen + ".");
             // Si varias bases han fallado por la misma causa, se enseña una sola vez con todos sus nombres.
             foreach (var grupo in mal.GroupBy(b => b.Detalle))
             {

@@ -198,7 +198,7 @@ internal sealed class FormRestaurar : Form
             var fila = new ListViewItem(c.Base);
             fila.SubItems.Add(Texto.FechaHora(c.Fecha));
             fila.SubItems.Add(Texto.Tamano(c.Bytes));
-            string tipo = c.Motor == "Documentos" ? "Documentos" : c.Motor;
+            string tipo = c.Motor;
             if (c.Cifrada) tipo += " (cifrada)";
             if (c.Paquete != null) tipo += " (.zip)";
             fila.SubItems.Add(tipo);
