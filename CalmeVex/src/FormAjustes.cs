@@ -349,10 +349,10 @@ internal sealed class FormAjustes : Form
                     "\n¿Ha anotado la contraseña en un lugar seguro, fuera de este equipo?";
 
                 // Button2 makes No the default, so pressing Enter does not confirm.
-                DialogResult ok = MessageBox.Show(this, texto, "CalmeVex",
+                DialogResult respuesta = MessageBox.Show(this, texto, "CalmeVex",
                     MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
 
-                if (ok != DialogResult.Yes)
+                if (respuesta != DialogResult.Yes)
                 {
                     return;
                 }

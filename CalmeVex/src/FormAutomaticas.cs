@@ -33,7 +33,7 @@ internal sealed class FormAutomaticas : Form
     private readonly Label _etDiaMes;
     private readonly Label _resultado;
     private readonly Button _examinar;
-    private readonly Button _aceptar;
+    private readonly Button _guardar;
     private readonly Button _probar;
 
     /// <summary>
@@ -168,9 +168,9 @@ internal sealed class FormAutomaticas : Form
         _probar.Click += async (_, _) => await ProbarAsync();
         cuerpo.Controls.Add(_probar);
 
-        _aceptar = Estilo.Boton("Guardar", TipoBoton.Principal, 326, 414, 120, 38);
-        _aceptar.Click += async (_, _) => await GuardarAsync();
-        cuerpo.Controls.Add(_aceptar);
+        _guardar = Estilo.Boton("Guardar", TipoBoton.Principal, 326, 414, 120, 38);
+        _guardar.Click += async (_, _) => await GuardarAsync();
+        cuerpo.Controls.Add(_guardar);
 
         Button cerrar = Estilo.Boton("Cerrar", TipoBoton.Cerrar, 456, 414, 120, 38);
         cerrar.Click += (_, _) => Close();
@@ -400,10 +400,10 @@ internal sealed class FormAutomaticas : Form
 
         // Both buttons stay disabled during the permission checks and the elevated step so a second
         // save or test cannot run alongside them.
-        _aceptar.Enabled = _probar.Enabled = false;
+        _guardar.Enabled = _probar.Enabled = false;
         if (nueva.Activa && !await PrepararSqlServerAsync())
         {
-            if (!IsDisposed) { _aceptar.Enabled = true; Actualizar(); }
+            if (!IsDisposed) { _guardar.Enabled = true; Actualizar(); }
             return;
         }
 
@@ -435,7 +435,7 @@ internal sealed class FormAutomaticas : Form
         {
             // The window may have closed while the await ran. Otherwise Guardar is re-enabled, and
             // Actualizar sets the test button from the schedule now stored.
-            if (!IsDisposed) { _aceptar.Enabled = true; Actualizar(); }
+            if (!IsDisposed) { _guardar.Enabled = true; Actualizar(); }
         }
     }
 
@@ -445,7 +445,7 @@ internal sealed class FormAutomaticas : Form
     /// </summary>
     private async Task ProbarAsync()
     {
-        _aceptar.Enabled = _probar.Enabled = false;
+        _guardar.Enabled = _probar.Enabled = false;
         Mostrar(Estilo.TextoEtiqueta, "Windows le pedirá permiso de administrador para lanzar la copia. Acéptelo.");
         try
         {
@@ -463,7 +463,7 @@ internal sealed class FormAutomaticas : Form
         }
         finally
         {
-            if (!IsDisposed) { _aceptar.Enabled = true; Actualizar(); }
+            if (!IsDisposed) { _guardar.Enabled = true; Actualizar(); }
         }
     }
 }
